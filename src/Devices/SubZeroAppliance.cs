@@ -814,7 +814,7 @@ namespace SOLNOTEC.Devices
 			onConsole?.Invoke(String.Format(ai.ib(1822977757), Name, awaiting, status));
 
 			// A non-zero status on the PIN reply marks the PIN as refused. pinRefused stays set
-			// until a different PIN is given.
+			// until a different PIN is given or the appliance accepts one.
 			if (awaiting == ai.ib(1822976371))
 			{
 				if (status != 0)
@@ -841,6 +841,7 @@ namespace SOLNOTEC.Devices
 				lock (stateLock)
 				{
 					isUnlocked = true;
+					pinRefused = false;
 					pending = ai.ib(1822981135);
 				}
 
@@ -887,6 +888,11 @@ namespace SOLNOTEC.Devices
 			var old = (JObject) state.DeepClone();
 
 			update(data);
+
+			// A placeholder made from an address takes its identity from the first state that
+			// carries a type code.
+			if (applianceTypeCode.Length == 0)
+				setup();
 
 			lastSeen = DateTime.Now;
 			isAvailable = true;
@@ -1001,7 +1007,8 @@ namespace SOLNOTEC.Devices
 		}
 
 		///<summary>
-		///	True if the whole message from SubZero includes a particular key.
+		///	True if the whole message from SubZero includes a key starting with this one that
+		///reads on.
 		///
 		///@param key
 		///	The key we're looking for.
@@ -1009,7 +1016,12 @@ namespace SOLNOTEC.Devices
 		private Boolean hasAlert(String key)
 		{
 			lock (state)
-				return state.Properties().Any(en => en.Name.StartsWith(key));
+				return isOn(state, key);
+		}
+
+		static Boolean isOn(JObject obj, String prefix)
+		{
+			return obj.Properties().Any(en => en.Name.StartsWith(prefix) && (num(en.Value) ?? 0) != 0);
 		}
 
 		///<summary>
@@ -1225,19 +1237,19 @@ namespace SOLNOTEC.Devices
 		///</summary>
 		void check(JObject old)
 		{
-			var has = new Func<String, Boolean>(k => old[k] != null);
+			var has = new Func<String, Boolean>(k => (num(old[k]) ?? 0) != 0);
 
 			// Door keys are matched by prefix, so any key starting with the door prefix counts.
 			// Comparing against the old state fires the door alert only on the transition from no
-			// such key to at least one.
-			var wasOpen = old.Properties().Any(en => en.Name.StartsWith(ai.ib(1822979215)));
+			// such key reading on to at least one.
+			var wasOpen = isOn(old, ai.ib(1822979215));
 
 			if (isRefrigeration && hasAlert(ai.ib(1822979215)) && !wasOpen)
 				callAlert(ai.ib(1822976740));
 
 			// has() looks at the state before the merge, so this alert fires only when the key was
-			// absent before and now reads true. A key that stays true across updates raises no
-			// repeat alert.
+			// absent or off before and now reads true. A key that stays true across updates raises
+			// no repeat alert.
 			if ((boolean(ai.ib(1822977845)) ?? false) && !has(ai.ib(1822977845)))
 				callAlert(ai.ib(1822976724));
 
@@ -1447,6 +1459,20 @@ namespace SOLNOTEC.Devices
 				[ai.ib(1822981125)] = ai.ib(1822974731),
 				[ai.ib(1822978429)] = values
 			});
+		}
+
+		///<summary>
+		///	Sends the setpoints and the on/off values, each a JSON object, as one set. Nothing is
+		///sent when both are empty.
+		///</summary>
+		public Boolean setValues(String temperatures, String commands)
+		{
+			var values = new JObject();
+
+			foreach (var json in new[] { temperatures, commands }.Where(en => !String.IsNullOrWhiteSpace(en)))
+				values.Merge(JObject.Parse(json));
+
+			return values.Count > 0 && setValues(values);
 		}
 
 		///<summary>

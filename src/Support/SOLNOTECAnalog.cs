@@ -131,13 +131,16 @@ namespace SOLNOTEC.Support
                     _aTimer = new Timer(interval) { AutoReset = true };
                     _aTimer.Elapsed += (o, e) =>
                         {
-                            for (int i = 0; i < skip; i++)
+                            lock (volumeLock)
                             {
-                                // Stops at the limit, or when a newer ramp or press has bumped the
-                                // run counter. The ramp is stepped by 1 unit, not to the target
-                                // itself.
-                                if (Direct(raise) == false || run != _volumeRun) Notation();
+                                for (int i = 0; i < skip && run == _volumeRun; i++)
+                                {
+                                    // Stops at the target or the limit; a newer ramp or press has
+                                    // bumped the run counter and ends this one. Steps are 1 unit.
+                                    if (Direct(raise) == false || _aVal == target) Notation();
+                                }
                             }
+                            updateGood();
                         };
                     _aTimer.Start();
                 }
@@ -150,7 +153,7 @@ namespace SOLNOTEC.Support
             if (percentage <= 0) return Crestron0Percent;
             if (percentage >= 100) return Crestron100Percent;
 
-            // Each percent is 0x0292 units; 50 gives 0x8052. 100 and above map to full scale.
+            // Each percent is 0x0292 units; 50 gives 0x8084. 100 and above map to full scale.
             return (ushort)(percentage * 0x0292);
         }
         public static ushort FromCrestron(ushort percentage)
@@ -183,12 +186,17 @@ namespace SOLNOTEC.Support
                 if (Direct(b))
                 {
                     int run = _volumeRun;
-                    // A zero start delay is raised to 1 ms; this timer fires once, for a single
-                    // extra step after the press.
-                    _aTimer = new Timer(Math.Max(startTimer, (ushort)1)) { AutoReset = false };
+                    // A zero delay is raised to 1 ms; after startTimer, a held press steps again
+                    // every incrementTimer until released or at the limit.
+                    var timer = _aTimer = new Timer(Math.Max(startTimer, (ushort)1)) { AutoReset = false };
                     _aTimer.Elapsed += (o, e) =>
                         {
-                            if (run == _volumeRun) { Direct(b); }
+                            lock (volumeLock)
+                            {
+                                if (run != _volumeRun) return;
+                                if (Direct(b)) { timer.Interval = Math.Max(incrementTimer, (ushort)1); timer.Start(); }
+                            }
+                            updateGood();
                         };
                     _aTimer.Start();
                 }
