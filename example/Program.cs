@@ -1,6 +1,14 @@
-// The example: starts the appliance stand-in and drives one appliance directly over TLS with its PIN.
+// The example host: starts the cloud stand-in and does the host's part for the platform driver,
+// then starts the appliance stand-in and drives one appliance directly over TLS with its PIN.
+// "appliance" as the argument runs only the second part.
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using Crestron.DeviceDrivers.EntityModel.Data;
+using Crestron.DeviceDrivers.SDK;
+using Crestron.DeviceDrivers.SDK.EntityModel;
+using SOLNOTEC.SDK.Platform;
+using SOLNOTEC.SDK.SubZero.Platform;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using SOLNOTEC.Devices;
@@ -12,8 +20,39 @@ public static class Example
 
     public static void Main(string[] args)
     {
-        var data = Stubs.Program.load();
-        runAppliance(data);
+        if (args.Length == 0 || args[0] != "appliance") runPlatform(Stubs.Program.load());
+        runAppliance(Stubs.Program.load());
+    }
+
+    static void runPlatform(JObject data)
+    {
+        using var cloud = new CloudStandIn(data);
+        Environment.SetEnvironmentVariable(SOLNOTECSubZero.cCloudSetting, cloud.Url);
+        var paired = new Dictionary<string, DataDrivenConfigurationController>();
+        var args = new DriverControllerCreationArgs
+        {
+            Log = message => Console.WriteLine("log: " + message),
+            onPaired = (id, name, category, controller) => { Console.WriteLine($"paired: {id} '{name}' {category}"); lock (paired) paired[id] = controller; },
+            onChanged = (id, enabled, shown) => Console.WriteLine($"changed: {id} " + string.Join(" ", shown.Select(p => $"{p.Key}={p.Value}"))),
+            onAlert = (id, alert) => Console.WriteLine($"alert: {id} {alert}"),
+            onEnd = () => Console.WriteLine("discovery done")
+        };
+        var platform = new Platform(args, new DriverImplementationResources());
+
+        Console.WriteLine("== apply the platform step: email, password, API key");
+        var errors = platform.ConfigurationController.ApplyConfigurationItemValues(DataDrivenConfigurationController.ApplyConfigurationAction.Add, CPLLCSDKPlatform.PlatformStep,
+            new Dictionary<string, DriverEntityValue?> { ["email"] = "owner@example.test", ["password"] = "secret", [CPLLCSDKPlatform.HiddenApi] = "demo-key" });
+        Console.WriteLine($"errors: {errors.Count}" + string.Concat(errors.Select(e => $"; {e.ItemId}: {e.Message}")));
+        wait(() => { lock (paired) return paired.Count == 5; });
+
+        var fridge = paired.Keys.First(id => id.EndsWith("SN1001"));
+        Console.WriteLine($"== companion page for {fridge}: setpoint 40, service on");
+        paired[fridge].ApplyConfigurationItemValues(DataDrivenConfigurationController.ApplyConfigurationAction.Edit, "",
+            new Dictionary<string, DriverEntityValue?> { ["tgsetup"] = "{\"1822979369\": 40, \"1822977845\": true}", ["act"] = true });
+        wait(() => { lock (cloud.data) return (int)cloud.appliance("fridge")["state"]["1822979369"] == 40; });
+        Thread.Sleep(500);
+        Console.WriteLine("cloud's setpoint now " + cloud.appliance("fridge")["state"]["1822979369"]);
+        platform.Dispose();
     }
 
     static void runAppliance(JObject data)

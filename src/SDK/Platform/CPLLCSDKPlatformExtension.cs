@@ -60,11 +60,11 @@ namespace SOLNOTEC.SDK.Platform
         public virtual void onPlatformDisconnect()          { stopPolling(); }
         protected override ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, Crestron.DeviceDrivers.EntityModel.Data.DriverEntityValue?> values)
         {
-            // The flag is set and listeners told before the base apply, so they see the companion
-            // as applied while values are stored.
+            // The values are stored first, so listeners told of the apply read the page as applied.
+            var errors = base.ApplyConfigurationItems(action, stepId, values);
             companionApplied(true);
             onCompanionApply?.Invoke(this);
-            return base.ApplyConfigurationItems(action, stepId, values);
+            return errors;
         }
         public void onLicenseStateChanged(bool state)
         {

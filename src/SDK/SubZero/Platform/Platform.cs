@@ -3,6 +3,9 @@ using System.Linq;
 using System.Threading;
 using System.Collections.Generic;
 
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
 using Crestron.DeviceDrivers.EntityModel;
 using Crestron.DeviceDrivers.SDK;
 using Crestron.DeviceDrivers.SDK.EntityModel;
@@ -56,7 +59,7 @@ namespace SOLNOTEC.SDK.SubZero.Platform
         private void SettingUp()
         {
             onConsole?.Invoke("Platform => SettingUp");
-            fillPlatformInputs(new CPLLCIO(driverArgs, driverResources));
+            fillPlatformInputs(new CPLLCIO(Args, Resources));
             if (isTesting) PlatformInputs.onConsole = toConsole;
             PlatformInputs.onException = onException;
 
@@ -221,6 +224,20 @@ namespace SOLNOTEC.SDK.SubZero.Platform
                 string cmds  = commandsTo(json, enable);
                 so.setValues(temps, cmds);
             });
+        }
+        // The page's numeric values are setpoints, its true/false values commands; each set goes
+        // out as a JSON object, or empty when the page's act is off or it has none.
+        private string temperaturesTo(string json, bool enable) { return valuesTo(json, enable, JTokenType.Integer, JTokenType.Float); }
+        private string commandsTo(string json, bool enable)     { return valuesTo(json, enable, JTokenType.Boolean); }
+        private string valuesTo(string json, bool enable, params JTokenType[] types)
+        {
+            if (!enable || string.IsNullOrWhiteSpace(json)) return string.Empty;
+            try
+            {
+                var values = new JObject(JObject.Parse(json).Properties().Where(p => types.Contains(p.Value.Type)));
+                return values.Count == 0 ? string.Empty : values.ToString(Formatting.None);
+            }
+            catch (JsonException ex) { onException("Platform => Companion values", ex); return string.Empty; }
         }
         private void updateDevice(SOLNOTECBaseDevice d)
         {
