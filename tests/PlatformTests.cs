@@ -25,7 +25,8 @@ public class PlatformTests
             Log = m => { lock (log) log.Add(m); },
             onPaired = (id, name, category, controller) => { lock (paired) paired.Add(id + " " + category, controller); },
             onChanged = (id, enabled, values) => { lock (shown) shown[id] = values; },
-            onAlert = (id, alert) => { lock (alerts) alerts.Add(id + " " + alert); }
+            onAlert = (id, alert) => { lock (alerts) alerts.Add(id + " " + alert); },
+            onEnd = () => ends++
         };
     }
 
@@ -37,6 +38,7 @@ public class PlatformTests
     }
 
     ConfigurationItemErrors Errors;
+    int ends;
 
     static ConfigurationItemErrors Apply(Platform platform, string email, string password, string keys, Action action = Action.Edit) =>
         platform.ConfigurationController.ApplyConfigurationItemValues(action, CPLLCSDKPlatform.PlatformStep,
@@ -50,10 +52,12 @@ public class PlatformTests
         using var cloud = Help.Cloud();
         var platform = Start("owner@example.test", "secret");
         Assert.Empty(Errors);
-        Assert.True(Help.Until(() => Paired == 3));
+        Assert.True(Help.Until(() => ends == 4));                        // each appliance, then the link
         Assert.StartsWith("owner@example.test\n", (string)args.Saved[CPLLCSDKPlatform.HiddenToken]);
 
         Apply(platform, "owner@example.test", "secret", "");             // nothing changed: nothing runs
+        System.Threading.Thread.Sleep(300);
+        Assert.Equal(4, ends);
         Assert.Empty(Apply(platform, "owner@example.test", "not needed", ""));
         platform.Dispose();
         var restarted = Start("OWNER@example.test", "not needed either");
