@@ -18,6 +18,14 @@ public class ApplianceTests
         return app;
     }
 
+    SubZeroAppliance Unlocked(ApplianceStandIn device)
+    {
+        var app = Local(device);
+        app.setPin("123456");
+        Assert.True(Help.Until(() => app.isAvailable));
+        return app;
+    }
+
     [Fact]
     public void RefusedPinThenAcceptedUnlocksAndDerives()
     {
@@ -63,9 +71,7 @@ public class ApplianceTests
     public void PushesMergeSplitLinesJoinAndBadLinesAreSkipped()
     {
         using var device = new ApplianceStandIn(Help.State("fridge"), "123456");
-        var app = Local(device);
-        app.setPin("123456");
-        Assert.True(Help.Until(() => app.isAvailable));
+        var app = Unlocked(device);
 
         device.send("{\"1822979902\":{\"18229");
         System.Threading.Thread.Sleep(100);
@@ -78,9 +84,7 @@ public class ApplianceTests
     public void AlertsFireOnEachTransitionToOn()
     {
         using var device = new ApplianceStandIn(Help.State("fridge"), "123456");
-        var app = Local(device);
-        app.setPin("123456");
-        Assert.True(Help.Until(() => app.isAvailable));
+        var app = Unlocked(device);
 
         void push(string key, JToken value) { var n = alerts.Count; device.push(new JObject { [key] = value }); Help.Until(() => alerts.Count > n, 500); }
         push("1822979215", true);

@@ -5,6 +5,8 @@ using Timer = System.Timers.Timer;
 
 namespace SOLNOTEC.Support
 {
+    public delegate void SOLNOTECAnalogChanged(ushort value);
+
     public class SOLNOTECAnalog : IDisposable
     {
         #region ++++++++++ Enum and Events ++++++++++

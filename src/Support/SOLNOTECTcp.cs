@@ -8,8 +8,6 @@ using System.Threading.Tasks;
 
 namespace SOLNOTEC.Support
 {
-    public delegate void SOLNOTECAnalogChanged(ushort value);
-
     ///<summary>
     /// A TCP client, optionally over TLS, that connects in the background, hands on what it reads
     /// and reconnects after a drop until it is disposed.
