@@ -68,7 +68,8 @@ public static class Example
 
         Console.WriteLine("== wrong PIN 000000");
         app.setPin("000000");
-        wait(() => app.pinRefused);
+        wait(() => app.pinRefused && app.statusText.Length > 0);
+        Thread.Sleep(200);
         Console.WriteLine($"status {app.status} text '{app.statusText}'");
 
         Console.WriteLine("== PIN " + pin);

@@ -35,9 +35,9 @@ public class ApplianceTests
         app.onUpdate = a => updates++;
 
         app.setPin("123456");
-        Assert.True(Help.Until(() => app.pinRefused));
-        Assert.Equal("1822977821", app.statusText);
+        Assert.True(Help.Until(() => app.pinRefused && app.statusText == "1822977821"));
         Assert.Contains(errors, e => e.Contains("wrong PIN"));
+        System.Threading.Thread.Sleep(200);          // the refused link is dropped on a thread of its own
 
         device.pin = "123456";                       // the appliance now takes the same PIN
         app.setPin("123456");
