@@ -242,6 +242,7 @@ namespace SOLNOTEC.Devices
 			var id = (String) entry["id"] ?? String.Empty;
 			var state = entry["state"] as JObject ?? new JObject();
 			SubZeroAppliance known;
+			var added = false;
 
 			lock (appliances)
 			{
@@ -262,11 +263,11 @@ namespace SOLNOTEC.Devices
 						onError = msg => onError?.Invoke(msg)
 					};
 					appliances[id] = known;
-					state = null;
+					added = true;
 				}
 			}
 
-			if (state == null)
+			if (added)
 				onAdd?.Invoke(known);
 			else
 				known.setState(state);
