@@ -70,9 +70,13 @@ public class PlatformTests
     public void RefusedOrUnreachableSignInReachesTheHost()
     {
         var cloud = Help.Cloud();
-        Start("owner@example.test", "wrong");
+        var platform = Start("owner@example.test", "wrong");
         Assert.Equal(new[] { "email", "password" }, Errors.Select(e => e.ItemId));
         Assert.All(Errors, e => Assert.Equal((CPLLCSDKPlatform.OtherStep, "Invalid username or password"), (e.StepId, e.Message)));
+        // A value applied on the other step is stored and answered, with no sign-in.
+        Assert.Empty(platform.ConfigurationController.ApplyConfigurationItemValues(Action.Edit, CPLLCSDKPlatform.OtherStep, new Dictionary<string, DriverEntityValue?> { ["password"] = "secret" }));
+        Assert.Equal("secret", platform.PlatformInputs.getString("password"));
+        Assert.Equal(0, cloud.logins);
 
         cloud.Dispose();
         Start("owner@example.test", "secret");

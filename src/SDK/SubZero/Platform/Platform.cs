@@ -121,8 +121,9 @@ namespace SOLNOTEC.SDK.SubZero.Platform
 
             try
             {
-                // Edits on the other step only carry per-device values and never trigger sign-in.
-                if(stepId == OtherStep) return null;
+                // Edits on the other step only carry per-device values: they are stored and their
+                // errors returned, and they never trigger sign-in.
+                if(stepId == OtherStep) return base.ApplyConfigurationItems(action, stepId, values);
 
                 base.ApplyConfigurationItems(action, stepId, values);
                 if( (action == DataDrivenConfigurationController.ApplyConfigurationAction.Add ||
