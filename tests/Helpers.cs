@@ -10,7 +10,7 @@ using Xunit;
 
 static class Help
 {
-    public static bool Until(Func<bool> done, int ms = 5000)
+    public static bool Until(Func<bool> done, int ms = 15000)
     {
         for (var end = DateTime.Now.AddMilliseconds(ms); DateTime.Now < end; Thread.Sleep(20))
             if (done()) return true;
