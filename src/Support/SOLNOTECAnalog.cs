@@ -24,7 +24,7 @@ namespace SOLNOTEC.Support
 
         private ushort _Low;
         private ushort _High;
-        private ushort _Try;
+        private ushort _Increment;
         private ushort _Start;
         private ushort _aVal;
 
@@ -68,7 +68,7 @@ namespace SOLNOTEC.Support
         #region ++++++++++ Public ++++++++++
         public ushort Min { get { return _Low; } set            { _Low    = value; } }
         public ushort Max { get { return _High; } set           { _High   = value; } }
-        public ushort incrementTimer { get { return _Try; } set { _Try    = value; } }
+        public ushort incrementTimer { get { return _Increment; } set { _Increment = value; } }
         public ushort startTimer { get { return _Start; } set   { _Start  = value; } }
         public ushort uShortValue
         {
@@ -82,34 +82,34 @@ namespace SOLNOTEC.Support
         #region ++++++++++ Volume Handling ++++++++++
         public void Raise(bool press)
         {
-            if (press) aReader(true);
+            if (press) startStepping(true);
             else Stop();
         }
         public void Lower(bool press)
         {
-            if (press) aReader(false);
+            if (press) startStepping(false);
             else Stop();
         }
         public void updateAnalog(ushort analog)
         {
-            lock (volumeLock) { Notaries(analog); }
-            updateGood();
+            lock (volumeLock) { setValue(analog); }
+            notifyChanged();
         }
-        public void Stop()          { lock (volumeLock) { Notation(); } }
+        public void Stop()          { lock (volumeLock) { stopTimer(); } }
         public void Dispose()       { Stop(); }
         public void Ramp(ushort target)
         {
             bool unchanged = false;
             lock (volumeLock)
             {
-                Notation();
+                stopTimer();
 
                 double interval;
                 ushort value = _aVal;
 
                 if (target == value)
                 {
-                    Notaries(target);
+                    setValue(target);
                     unchanged = true;
                 }
                 else
@@ -139,16 +139,16 @@ namespace SOLNOTEC.Support
                                 {
                                     // Stops at the target or the limit; a newer ramp or press has
                                     // bumped the run counter and ends this one. Steps are 1 unit.
-                                    if (Direct(raise) == false || _aVal == target) Notation();
+                                    if (step(raise) == false || _aVal == target) stopTimer();
                                 }
                             }
-                            updateGood();
+                            notifyChanged();
                         };
                     _aTimer.Start();
                 }
             }
             // Listeners are called outside the lock so a handler can call back into this object.
-            if (unchanged) updateGood();
+            if (unchanged) notifyChanged();
         }
         public static ushort ToCrestron(int percentage)
         {
@@ -156,13 +156,13 @@ namespace SOLNOTEC.Support
             if (percentage >= 100) return Crestron100Percent;
 
             // Each percent is 0x0292 units; 50 gives 0x8084. 100 and above map to full scale.
-            return (ushort)(percentage * 0x0292);
+            return (ushort)(percentage * Crestron1Percent);
         }
         public static ushort FromCrestron(ushort percentage)
         {
             if (percentage == Crestron100Percent) return 100;
             // Rounds to the nearest percent; full scale is matched exactly so it reads as 100.
-            return (ushort)(percentage / (float)0x292 + 0.5f);
+            return (ushort)(percentage / (float)Crestron1Percent + 0.5f);
         }
         public static short Scale(short value, short inLow, short inHigh, short outLow, short outHigh)
         {
@@ -180,12 +180,12 @@ namespace SOLNOTEC.Support
             if (percentage > Min) percentage--;
             return percentage;
         }
-        private void aReader(bool b)
+        private void startStepping(bool raise)
         {
             lock (volumeLock)
             {
-                Notation();
-                if (Direct(b))
+                stopTimer();
+                if (step(raise))
                 {
                     int run = _volumeRun;
                     // A zero delay is raised to 1 ms; after startTimer, a held press steps again
@@ -196,33 +196,33 @@ namespace SOLNOTEC.Support
                             lock (volumeLock)
                             {
                                 if (run != _volumeRun) return;
-                                if (Direct(b)) { timer.Interval = Math.Max(incrementTimer, (ushort)1); timer.Start(); }
+                                if (step(raise)) { timer.Interval = Math.Max(incrementTimer, (ushort)1); timer.Start(); }
                             }
-                            updateGood();
+                            notifyChanged();
                         };
                     _aTimer.Start();
                 }
             }
-            updateGood();
+            notifyChanged();
         }
-        private bool Direct(bool b)
+        private bool step(bool raise)
         {
             ushort value = _aVal;
             ushort newVal;
-            if (b)  newVal = (value < Max) ? (ushort)(value + 1) : Max;
+            if (raise)  newVal = (value < Max) ? (ushort)(value + 1) : Max;
             else    newVal = (value > Min) ? (ushort)(value - 1) : Min;
 
-            Notaries(newVal);
+            setValue(newVal);
 
             // True while there is still room to move on in that direction.
-            return (b) ? newVal < Max : newVal > Min;
+            return (raise) ? newVal < Max : newVal > Min;
         }
-        private void Notaries(ushort value)
+        private void setValue(ushort value)
         {
             _aVal = value;
             lastUpdated++;
         }
-        private void Notation()
+        private void stopTimer()
         {
             // Bumping the counter makes handlers of a timer being stopped ignore a tick already
             // queued.
@@ -234,7 +234,7 @@ namespace SOLNOTEC.Support
                 _aTimer = null;
             }
         }
-        private void updateGood()
+        private void notifyChanged()
         {
             while (true)
             {
