@@ -22,8 +22,8 @@ namespace SOLNOTEC.SDK.SubZero.Platform
 
         private bool isStarted, loginError;
 
-        private readonly Devices.SOLNOTECSubZero _LEM = new Devices.SOLNOTECSubZero();
-        private readonly Dictionary<string, CPLLCSDKPairedAppliance> SA = new Dictionary<string, CPLLCSDKPairedAppliance>();
+        private readonly Devices.SOLNOTECSubZero cloud = new Devices.SOLNOTECSubZero();
+        private readonly Dictionary<string, CPLLCSDKPairedAppliance> pairedAppliances = new Dictionary<string, CPLLCSDKPairedAppliance>();
         private static SOLNOTECBaseDevice baseDevice       = new SOLNOTECBaseDevice()
             {
                 Name = "https://platform.subzero-wolf.com",
@@ -43,7 +43,7 @@ namespace SOLNOTEC.SDK.SubZero.Platform
         public override void Dispose()
         {
             onConsole?.Invoke("SubZeroPlatform =>  Dispose");
-            _LEM.Dispose();
+            cloud.Dispose();
 
             base.Dispose();
         }
@@ -52,7 +52,7 @@ namespace SOLNOTEC.SDK.SubZero.Platform
         {
             onConsole?.Invoke("SubZero Platform => Handle debug output");
             base.handleDebug();
-            _LEM.setConsole(onConsole);
+            cloud.setConsole(onConsole);
         }
         #endregion
         #region ++++++++++ Defaults ++++++++++
@@ -82,14 +82,14 @@ namespace SOLNOTEC.SDK.SubZero.Platform
         {
             onConsole?.Invoke("Platform => Setting up Ui3 Licensing");
 
-            _LEM.onException = onException;
-            _LEM.onError     = onError;
-            _LEM.onAdd       = addSubZero;
-            _LEM.onUpdate    = updateDevice;
-            _LEM.onAlert     = onAlert;
-            _LEM.onToken     = saveToken;
-            _LEM.onInvalidLogin = setLoginError;
-            _LEM.setConsole(onConsole);
+            cloud.onException = onException;
+            cloud.onError     = onError;
+            cloud.onAdd       = addSubZero;
+            cloud.onUpdate    = updateDevice;
+            cloud.onAlert     = onAlert;
+            cloud.onToken     = saveToken;
+            cloud.onInvalidLogin = setLoginError;
+            cloud.setConsole(onConsole);
         }
         private void saveToken(string value)
         {
@@ -158,7 +158,7 @@ namespace SOLNOTEC.SDK.SubZero.Platform
             // Cleared before each attempt because the invalid-login callback only ever sets it.
             loginError = false;
 
-            if(_LEM.signIn(email, PlatformInputs.getString("password"), getToken(email)))
+            if(cloud.signIn(email, PlatformInputs.getString("password"), getToken(email)))
                 return true;
 
             if (loginError)                 invalidUsernamePassword();
@@ -178,7 +178,7 @@ namespace SOLNOTEC.SDK.SubZero.Platform
                 string[] keys = PlatformInputs.getString(HiddenApi).Split(new char[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 string email = PlatformInputs.getString("email").Trim();
                 // Linking is serialized so two applies in a row cannot run it at once.
-                lock (hubLock) { _LEM.Link(keys, email, PlatformInputs.getString("password"), getToken(email)); }
+                lock (hubLock) { cloud.Link(keys, email, PlatformInputs.getString("password"), getToken(email)); }
                 onEnd();
             }
             catch (Exception ex) { onException("Platform => Running", ex); }
@@ -190,40 +190,40 @@ namespace SOLNOTEC.SDK.SubZero.Platform
             {
                 // Anything other than a SubZeroAppliance, or a device already filtered as paired,
                 // is ignored.
-                if((d as Devices.SubZeroAppliance) == null || filterPairedDevice(d)) return;
-                var so = (d as Devices.SubZeroAppliance);
+                var appliance = d as Devices.SubZeroAppliance;
+                if(appliance == null || filterPairedDevice(d)) return;
 
-                var os = new CPLLCSDKPairedAppliance(this, so, isTesting, onWolfSetup);
-                os.onApplied = (applied) => companionApplied(applied, so);
+                var paired = new CPLLCSDKPairedAppliance(this, appliance, isTesting, onWolfSetup);
+                paired.onApplied = (applied) => companionApplied(applied, appliance);
 
                 // Keyed by ID, so a repeat add replaces the earlier paired appliance.
-                lock (SA) { SA[so.ID] = os; }
+                lock (pairedAppliances) { pairedAppliances[appliance.ID] = paired; }
 
-                establishPairedDevice(os, d, os.UxCategory);
+                establishPairedDevice(paired, d, paired.UxCategory);
 
                 // Devices found after start-up also signal completion.
                 if(isStarted) onEnd();
             }
             catch (Exception ex) { onException("Platform => AddSubZero", ex); }
         }
-        private void onWolfSetup(CPLLCSDKPairedAppliance os)
+        private void onWolfSetup(CPLLCSDKPairedAppliance paired)
         {
             onConsole?.Invoke("Platform => On Wolf Setup");
-            os.EISC.addString("tgsetup", "Select Values", "Select Values", string.Empty, false, false);
-            os.EISC.addBoolean("act", "Unknown Action", "Unknown Action", false, false, false);
+            paired.EISC.addString("tgsetup", "Select Values", "Select Values", string.Empty, false, false);
+            paired.EISC.addBoolean("act", "Unknown Action", "Unknown Action", false, false, false);
         }
-        private void companionApplied(CPLLCSDKPairedAppliance os, Devices.SubZeroAppliance so)
+        private void companionApplied(CPLLCSDKPairedAppliance paired, Devices.SubZeroAppliance appliance)
         {
-            onConsole?.Invoke($"Platform => Companion App Applied device address : {so.Address}");
-            bool enable = os.EISC.getBool("act");
-            string json = os.EISC.getString("tgsetup");
+            onConsole?.Invoke($"Platform => Companion App Applied device address : {appliance.Address}");
+            bool enable = paired.EISC.getBool("act");
+            string json = paired.EISC.getString("tgsetup");
             // Conversion and sending run off the calling thread; the inputs are read first so the
             // worker sees the values as applied.
             ThreadPool.QueueUserWorkItem((o) =>
             {
                 string temps = temperaturesTo(json, enable);
                 string cmds  = commandsTo(json, enable);
-                so.setValues(temps, cmds);
+                appliance.setValues(temps, cmds);
             });
         }
         // The page's numeric values are setpoints, its true/false values commands; each set goes
@@ -251,11 +251,11 @@ namespace SOLNOTEC.SDK.SubZero.Platform
             onConsole?.Invoke($"Platform => Calling OnAlert id: {d.ID}; Alert: {a}");
             try
             {
-                CPLLCSDKPairedAppliance os = null;
+                CPLLCSDKPairedAppliance paired = null;
                 // Alerts for devices that were never paired are dropped.
-                lock (SA) { SA.TryGetValue(d.ID, out os); }
+                lock (pairedAppliances) { pairedAppliances.TryGetValue(d.ID, out paired); }
 
-                if(os != null) os.alert(a);
+                if(paired != null) paired.alert(a);
             }
             catch(Exception ex) { onException("Platform => OnAlert", ex); }
         }
