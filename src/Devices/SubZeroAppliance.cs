@@ -1504,7 +1504,7 @@ namespace SOLNOTEC.Devices
 
 			// This opens its own one-off connection to address:port rather than using the current
 			// link, so it works before a PIN is known.
-			var res2 = SOLNOTECSubZero.ask(String.Format(ai.ib(1822982075), Address, Port), new JObject
+			var reply = SOLNOTECSubZero.ask(String.Format(ai.ib(1822982075), Address, Port), new JObject
 			{
 				[ai.ib(1822981125)] = ai.ib(1822974087),
 				[ai.ib(1822978429)] = new JObject
@@ -1515,7 +1515,7 @@ namespace SOLNOTEC.Devices
 
 			// It succeeds only when a reply arrives and its status is zero. A missing status gives
 			// null, which fails.
-			var ok = res2 != null && num(res2[ai.ib(1822981224)]) == 0;
+			var ok = reply != null && num(reply[ai.ib(1822981224)]) == 0;
 
 			if (!ok)
 				onError?.Invoke(Name + ai.ib(1822974182));

@@ -36,7 +36,7 @@ namespace SOLNOTEC.SDK
         }
         #region ++++++++++ Definition ++++++++++
         public void addStep(string stepId)      { step = stepId; }
-        public void addLM(string text)          { add(step + ".label", "label", text, text, null, false, false); }
+        public void addLabel(string text)       { add(step + ".label", "label", text, text, null, false, false); }
         public void addString(string key, string label, string description, string value, bool required, bool secret)  { add(key, "string", label, description, value, required, secret); }
         public void addBoolean(string key, string label, string description, bool value, bool required, bool secret)   { add(key, "boolean", label, description, value, required, secret); }
         public void addSaved(string key, object value)

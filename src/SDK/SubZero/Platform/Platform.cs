@@ -64,7 +64,7 @@ namespace SOLNOTEC.SDK.SubZero.Platform
             PlatformInputs.onException = onException;
 
             PlatformInputs.addStep(PlatformStep);
-            PlatformInputs.addLM(baseDevice.URL);
+            PlatformInputs.addLabel(baseDevice.URL);
             PlatformInputs.addString("email", "Email: ", "Email Address", string.Empty, false, false);
             PlatformInputs.addString("password", "Password: ", "Password", string.Empty, false, false);
             PlatformInputs.addString(HiddenApi, "API: ", "API Key", string.Empty, false, false);
